@@ -435,6 +435,8 @@ namespace RavenFlight
                 return;
             }
 
+            RavenNet.Register();
+
             if (Time.time >= _nextLocate)
             {
                 _nextLocate = Time.time + 5f;

@@ -857,7 +857,7 @@ namespace RavenFlight
             if (Time.time >= _nextResist)
             {
                 _nextResist = Time.time + 1f;
-                if (_plumage != null && _plumage.Resist != HitData.DamageModifier.Normal)
+                if (_plumage != null && _plumage.Resist != RiderResist.None)
                     RavenFlightPlugin.ApplyRiderResist(player, _plumage.Resist);
             }
 
