@@ -101,6 +101,7 @@ public class InventoryGrid : MonoBehaviour
             element.m_icon.enabled = item != null;
             if (item != null)
             {
+                element.m_icon.color = Color.white;
                 element.m_icon.sprite = item.m_shared.m_icons != null && item.m_shared.m_icons.Length > 0 ? item.m_shared.m_icons[0] : null;
             }
         }
