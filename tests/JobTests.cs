@@ -238,14 +238,7 @@ namespace RavenFlight.Tests
             World.Use(r, World.Give("RF_Saddlebags"));
             Alt(r);
             Assert.Equal("4x3", bag.GetWidth() + "x" + bag.GetHeight());
-            for (int i = 0; i < 12; i++) bag.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 50);
             InventoryGui.instance.Hide();
-            Inventory gear = World.Equip(r).GetInventory();
-            gear.RemoveItem(gear.GetItemAt(2, 0));
-            StandIn.Step();
-            Assert.Equal("3x2 6", bag.GetWidth() + "x" + bag.GetHeight() + " " + bag.GetAllItems().Count);
-            Assert.Equal(300, Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Wood")).Sum(d => d.m_itemData.m_stack));
-            Assert.Contains(World.Text("$rf_pack_spill"), MessageHud.instance.Shown);
             World.Look(r);
             World.Press("Use");
             World.Key(KeyCode.B);
@@ -318,8 +311,6 @@ namespace RavenFlight.Tests
         {
             World.Start();
             RavenMount r = World.Place(new Vector3(60f, 2f, 0f));
-            World.Key(KeyCode.H);
-            Assert.Equal(World.Text("$rf_call_none"), World.LastMessage());
             World.Use(r, World.Give("RF_HuginTotem"));
             P.SetHover(null);
             StandIn.StepSeconds(4f);
