@@ -44,6 +44,17 @@ namespace RavenFlight.Tests
             return r;
         }
 
+        /// <summary>Lets go, lets another player pilot, then the window must stay shut with $rf_bag_busy.</summary>
+        private static void RefusedWhileOtherPilots(RavenMount r, System.Action open)
+        {
+            World.Press("Use");
+            Other(r, "rf_pilot");
+            open();
+            Assert.False(InventoryGui.IsVisible());
+            Assert.Equal(World.Text("$rf_bag_busy"), World.LastMessage());
+            Assert.Empty(StandIn.Errors);
+        }
+
         private static float Flat(Vector3 v) => new Vector3(v.x, 0f, v.z).magnitude;
 
         private static string Item(Inventory inv, int x) => inv.GetItemAt(x, 0)?.m_dropPrefab.name;
@@ -244,12 +255,7 @@ namespace RavenFlight.Tests
             World.Key(KeyCode.B);
             Assert.Same(bag, ((Container)Shown()).GetInventory());
             InventoryGui.instance.Hide();
-            World.Press("Use");
-            Other(r, "rf_pilot");
-            Alt(r);
-            Assert.False(InventoryGui.IsVisible());
-            Assert.Equal(World.Text("$rf_bag_busy"), World.LastMessage());
-            Assert.Empty(StandIn.Errors);
+            RefusedWhileOtherPilots(r, () => Alt(r));
         }
 
         [Fact]
@@ -269,13 +275,7 @@ namespace RavenFlight.Tests
             World.Key(KeyCode.G);
             Assert.Same(World.Equip(ridden), Shown());
             InventoryGui.instance.Hide();
-            World.Press("Use");
-            Other(r, "rf_pilot");
-            World.Look(r);
-            World.Key(KeyCode.G);
-            Assert.False(InventoryGui.IsVisible());
-            Assert.Equal(World.Text("$rf_bag_busy"), World.LastMessage());
-            Assert.Empty(StandIn.Errors);
+            RefusedWhileOtherPilots(r, () => { World.Look(r); World.Key(KeyCode.G); });
         }
 
         [Fact]
