@@ -424,6 +424,7 @@ namespace RavenFlight
 
         private void Update()
         {
+            RavenNet.Register();
             Player player = Player.m_localPlayer;
             if (player == null || ZNet.instance == null)
             {
@@ -434,8 +435,6 @@ namespace RavenFlight
                 }
                 return;
             }
-
-            RavenNet.Register();
 
             if (Time.time >= _nextLocate)
             {

@@ -204,6 +204,19 @@ namespace RavenFlight.Tests
         }
 
         [Fact]
+        public void WhistleIsAnsweredOnAServerWithNoLocalPlayer()
+        {
+            Player caller = World.Start(local: false);
+            RavenMount r = World.Place(new Vector3(0f, 31f, 50f));
+            World.Use(r, World.Give("RF_HuginTotem"));
+            World.Zdo(r).Set("rf_totem_owner", caller.GetPlayerID()); // marked by the caller's own client
+            StandIn.StepSeconds(2f);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), "RF_Call", caller.transform.position, caller.GetPlayerID());
+            Assert.Equal(caller.GetPlayerID(), World.Zdo(r).GetLong("rf_sum"));
+            Assert.Empty(StandIn.Errors);
+        }
+
+        [Fact]
         public void SummonDeadlineIs180sFromTheCall()
         {
             Player me = World.Start();

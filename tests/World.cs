@@ -15,9 +15,10 @@ namespace RavenFlight.Tests
 
         /// <summary>
         /// A new world: the plug-in is loaded, settings may be changed before the vanilla prefabs
-        /// are announced, then the local player spawns at the origin.
+        /// are announced, then the player spawns at the origin: the local one, or on a server with
+        /// no local player one that is only loaded.
         /// </summary>
-        public static Player Start(System.Action beforeContent = null)
+        public static Player Start(System.Action beforeContent = null, bool local = true)
         {
             // One process loads the plug-in once; each test loads it again, so the last load's
             // patches and calls are cleared first.
@@ -28,7 +29,7 @@ namespace RavenFlight.Tests
             new GameObject("BepInEx_Manager").AddComponent<RavenFlightPlugin>();
             beforeContent?.Invoke();
             GameHost.AnnounceVanillaPrefabs();
-            Player = GameHost.SpawnPlayer(Vector3.zero);
+            Player = GameHost.SpawnPlayer(Vector3.zero, local);
             StandIn.Step();
             return Player;
         }
