@@ -28,6 +28,7 @@ namespace RavenFlight
         private Inventory _items;
         private string _data;
         private bool _loading;
+        private bool _fitting;
 
         private void Awake()
         {
@@ -74,7 +75,7 @@ namespace RavenFlight
                 _data = pkg.GetBase64();
                 _nview.GetZDO().Set(ZItems, _data);
             }
-            Changed?.Invoke();
+            if (!_fitting) Changed?.Invoke();
         }
 
         /// <summary>The upgrade in the slot's column, or null when it is empty or holds something else.</summary>
@@ -95,13 +96,23 @@ namespace RavenFlight
             int column = (int)upgrade.Slot;
             player.GetInventory().RemoveItem(item, 1);
             ItemDrop.ItemData old = _items.GetItemAt(column, 0);
-            if (old != null)
+            // The slot is not seen empty while the items swap: Changed is raised once, after.
+            _fitting = true;
+            try
             {
-                _items.RemoveItem(old);
-                if (!player.GetInventory().AddItem(old))
-                    ItemDrop.DropItem(old, old.m_stack, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+                if (old != null)
+                {
+                    _items.RemoveItem(old);
+                    if (!player.GetInventory().AddItem(old))
+                        ItemDrop.DropItem(old, old.m_stack, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+                }
+                _items.AddItem(item, 1, column, 0);
             }
-            _items.AddItem(item, 1, column, 0);
+            finally
+            {
+                _fitting = false;
+            }
+            Changed?.Invoke();
         }
 
         /// <summary>A new item of the upgrade prefab into its slot, when the slot is free (the 1.0 migration).</summary>

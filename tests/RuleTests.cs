@@ -170,6 +170,20 @@ namespace RavenFlight.Tests
         }
 
         [Fact]
+        public void ASecondSaddlebagsFittedOverTheFirstKeepsThePackWhole()
+        {
+            World.Start();
+            RavenMount r = World.Place(new Vector3(0f, 31f, 4f));
+            Inventory pack = ((Container)World.Get(r, "_bag")).GetInventory();
+            World.Use(r, World.Give("RF_Saddlebags"));
+            for (int i = 0; i < 12; i++) Put(pack, "Wood", i % 4, i / 4);
+            World.Use(r, World.Give("RF_Saddlebags"));
+            Assert.Equal(12, pack.GetAllItems().Count);
+            Assert.Empty(Object.FindObjectsOfType<ItemDrop>());
+            Assert.Empty(StandIn.Errors);
+        }
+
+        [Fact]
         public void WhistleAnswersWaitBusyNoneAndBringsTheRaven()
         {
             Player me = World.Start();
