@@ -68,20 +68,6 @@ public class Inventory
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
-    public bool HaveEmptySlot() => FindEmptySlot(out _);
-
-    public int CountItems(string name)
-    {
-        int count = 0;
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            if (item.m_shared.m_name == name)
-            {
-                count += item.m_stack;
-            }
-        }
-        return count;
-    }
 
     private bool FindEmptySlot(out Vector2i slot)
     {
@@ -240,7 +226,7 @@ public class Inventory
     }
 }
 
-public class Container : MonoBehaviour, Hoverable, Interactable
+public class Container : MonoBehaviour
 {
     public string m_name = "Container";
     public int m_width = 3;
@@ -302,9 +288,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     public Inventory GetInventory() => m_inventory;
-    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
-    public string GetHoverName() => m_name;
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -325,11 +308,7 @@ public class ObjectDB : MonoBehaviour
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
 
     public GameObject GetItemPrefab(string name) => m_items.Find(i => i != null && i.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(i => i != null && i.name.GetStableHashCode() == hash);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(se => se != null && se.NameHash() == nameHash);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class Recipe : ScriptableObject

@@ -57,8 +57,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
 }
 
 public class ZDO
@@ -82,15 +80,10 @@ public class ZDO
 
     public long GetLong(string name, long defaultValue = 0L) => Get(name, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name, defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => Get(name, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name, defaultValue);
     public void Set(string name, long value) => Put(name, value);
     public void Set(string name, int value) => Put(name, value);
-    public void Set(string name, float value) => Put(name, value);
     public void Set(string name, string value) => Put(name, value);
-    public void Set(string name, bool value) => Put(name, value ? 1 : 0);
-    public void Set(string name, Vector3 value) => Put(name, value);
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
@@ -253,7 +246,6 @@ public class ZNetView : MonoBehaviour
         }
     }
 
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T1, T2>(string name, Action<long, T1, T2> f) => m_functions[name] = f;
 
     // The owner is in this process, so the call reaches this view's handler directly.
@@ -272,14 +264,12 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     internal static ZDO s_bindZDO;
-    public List<GameObject> m_prefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     internal readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     // stand-in control
     public void AddPrefab(GameObject prefab)
     {
-        m_prefabs.Add(prefab);
         m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
@@ -346,9 +336,7 @@ public class ZPackage
     public byte[] GetArray() => m_stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public void Write(int v) => m_writer.Write(v);
-    public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
-    public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v ?? "");
 
     public void Write(Vector3 v)
@@ -364,21 +352,11 @@ public class ZPackage
         Write(v.y);
     }
 
-    public void Write(ZPackage pkg)
-    {
-        byte[] data = pkg.GetArray();
-        Write(data.Length);
-        m_writer.Write(data);
-    }
-
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(ReadInt(), ReadInt());
-    public ZPackage ReadPackage() => new ZPackage(m_reader.ReadBytes(ReadInt()));
 }
 
 public class ZSyncTransform : MonoBehaviour

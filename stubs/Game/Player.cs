@@ -118,7 +118,6 @@ public class SEMan
         return copy;
     }
 
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public bool HaveStatusEffect(int nameHash) => m_statusEffects.Exists(se => se.NameHash() == nameHash);
 
     internal void Update(float dt)
@@ -161,7 +160,6 @@ public class Character : MonoBehaviour
 
     public SEMan GetSEMan() => m_seman;
     public bool IsDead() => m_health <= 0f;
-    public void SetHealth(float health) => m_health = health;
 }
 
 public class Humanoid : Character

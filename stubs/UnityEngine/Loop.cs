@@ -10,7 +10,6 @@ namespace UnityEngine;
 // stand-in control: steps frames, presses keys, sets the ground, records what OnGUI drew
 public static class StandIn
 {
-    public static event Action OnReset;
     public static float GroundHeight { get; set; }
     public static readonly List<string> Labels = new List<string>();
     public static readonly List<Rect> Rects = new List<Rect>();
@@ -32,7 +31,6 @@ public static class StandIn
         Errors.Clear();
         GUI.color = Color.white;
         Random.rng = new System.Random(1);
-        OnReset?.Invoke();
     }
 
     public static void Step(int frames = 1)
@@ -170,10 +168,10 @@ internal static class Clone
             if (c is Behaviour b) ((Behaviour)kv.Value).on = b.on;
         }
         rt.SetParent(parent, false);
-        if (place || parent == null)
+        if (place)
         {
-            rt.position = place ? pos : src.transform.position;
-            rt.rotation = place ? rot : src.transform.rotation;
+            rt.position = pos;
+            rt.rotation = rot;
         }
         root.SetActive(src.self);
         return root;

@@ -20,7 +20,7 @@ public class Rigidbody : Component
 {
     public bool isKinematic, useGravity = true;
     public RigidbodyInterpolation interpolation;
-    public Vector3 position { get => transform.position; set => transform.position = value; }
+    public Vector3 position { set => transform.position = value; }
     public void MovePosition(Vector3 p) => transform.position = p;
     public void MoveRotation(Quaternion r) => transform.rotation = r;
 }
@@ -64,8 +64,7 @@ public class Texture2D : Texture
 public class Sprite : Object
 {
     public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
 }
 
 public static class LayerMask

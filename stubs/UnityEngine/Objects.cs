@@ -29,7 +29,6 @@ public class Object
     }
 
     public static void DestroyImmediate(Object o) => Loop.Kill(o);
-    public static T Instantiate<T>(T original) where T : Object => (T)Clone.Make(original, null, false, default, default);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone.Make(original, parent, false, default, default);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone.Make(original, null, true, position, rotation);
 
@@ -52,7 +51,6 @@ public sealed class GameObject : Object
         Loop.all.Add(this);
     }
 
-    public bool activeSelf => self;
     public bool activeInHierarchy => self && !dead && (transform.parent is null || transform.parent.go.activeInHierarchy);
 
     public void SetActive(bool value)
@@ -101,9 +99,6 @@ public class Component : Object
     public Transform transform => go.transform;
     public override string name { get => go.name; set => go.name = value; }
     public T GetComponent<T>() => go.GetComponent<T>();
-    public Component GetComponent(Type t) => go.GetComponent(t);
-    public Component GetComponent(string type) => go.GetComponent(type);
-    public T[] GetComponents<T>() => go.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
@@ -141,15 +136,12 @@ public class Transform : Component
     internal readonly List<Transform> kids = new List<Transform>();
     public Vector3 localPosition, localScale = Vector3.one;
     public Quaternion localRotation = Quaternion.identity;
-    public Transform parent { get => _parent; set => SetParent(value); }
-    public Transform root => _parent == null ? this : _parent.root;
+    public Transform parent => _parent;
     public int childCount => kids.Count;
     public Transform GetChild(int i) => kids[i];
     internal IEnumerable<Transform> Tree() => kids.ToList().SelectMany(k => k.Tree()).Prepend(this);
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles => rotation.eulerAngles;
     public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
-    public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
     public Vector3 position
     {
