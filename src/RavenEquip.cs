@@ -112,6 +112,8 @@ namespace RavenFlight
             {
                 _fitting = false;
             }
+            // A totem fitted over another marks the raven anew, for its fitter.
+            if (old != null && upgrade.Totem) _nview.GetZDO().Set(RavenNet.ZTotemOwner, 0L);
             Changed?.Invoke();
         }
 

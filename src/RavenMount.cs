@@ -374,8 +374,8 @@ namespace RavenFlight
             ApplyBagSize();
             // Removing a plumage lowers the maximum, so stamina is clipped to it.
             _stamina = Mathf.Min(_stamina, MaxStamina);
-            // Only the owner writes the totem mark.
-            if (_nview == null || !_nview.IsValid() || !_nview.IsOwner()) return;
+            // Only the owner writes the totem mark, and only once the gear has loaded.
+            if (_equip == null || !_equip.Ready || _nview == null || !_nview.IsValid() || !_nview.IsOwner()) return;
 
             // The totem records who fitted it
             ZDO zdo = _nview.GetZDO();
@@ -1087,14 +1087,15 @@ namespace RavenFlight
 
             // Wind is added after the speeds are eased, so it moves the raven without building up
             // in _forwardSpeed.
-            if (_harness == null || !_harness.WindProof) intended += WindDrift();
+            Vector3 drift = _harness == null || !_harness.WindProof ? WindDrift() : Vector3.zero;
+            intended += drift;
 
             // Move returns a displacement; dividing by dt turns it back into a velocity.
             Vector3 actual = Move(intended * dt) / dt;
 
             // Where the world stopped the raven, the speeds follow what actually happened
-            // instead of building up while pushing into a wall
-            Vector3 local = Quaternion.Inverse(rot) * actual;
+            // instead of building up while pushing into a wall; the wind's share is not the world's.
+            Vector3 local = Quaternion.Inverse(rot) * (actual - drift);
             // Only pulled down, when the world let through less than was asked. Free flight leaves
             // the speed alone.
             if (Mathf.Abs(local.z) < Mathf.Abs(_forwardSpeed))

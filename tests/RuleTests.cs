@@ -60,6 +60,13 @@ namespace RavenFlight.Tests
             Assert.Equal(0f, Drift(r), 3); // windproof
             World.Equip(r).GetInventory().RemoveAll(); // the harness taken off
             Assert.InRange(Drift(r), 5.5f, 6.5f); // WindDrift 3 m/s at full wind
+            EnvMan.instance.SetWind(-Vector3.forward, 1f); // a headwind takes its 3 m/s off the cruise
+            ZInput.SetButton("Forward", true);
+            StandIn.StepSeconds(3f);
+            float z = r.transform.position.z;
+            StandIn.StepSeconds(1f);
+            ZInput.SetButton("Forward", false);
+            Assert.InRange(r.transform.position.z - z, 9.5f, 10.5f);
             ZInput.SetButton("Crouch", true);
             while (r.HudHeight > 7.4f) StandIn.Step();
             ZInput.SetButton("Crouch", false);
@@ -227,6 +234,24 @@ namespace RavenFlight.Tests
             StandIn.StepSeconds(2f);
             ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), "RF_Call", caller.transform.position, caller.GetPlayerID());
             Assert.Equal(caller.GetPlayerID(), World.Zdo(r).GetLong("rf_sum"));
+            Assert.Empty(StandIn.Errors);
+        }
+
+        [Fact]
+        public void TheTotemMarksWhoFittedItAndKeepsTheMarkWhenLoadedAgain()
+        {
+            Player me = World.Start();
+            RavenMount r = World.Place(new Vector3(0f, 31f, 4f));
+            ZDO z = World.Zdo(r);
+            World.Use(r, World.Give("RF_HuginTotem"));
+            z.Set("rf_totem_owner", 4242L); // fitted by another player
+            Object.Destroy(r.gameObject);
+            StandIn.Step();
+            r = ZNetScene.instance.CreateObject(z).GetComponent<RavenMount>(); // loaded again here
+            StandIn.Step();
+            Assert.Equal(4242L, z.GetLong("rf_totem_owner"));
+            World.Use(r, World.Give("RF_HuginTotem")); // my own totem over theirs
+            Assert.Equal(me.GetPlayerID(), z.GetLong("rf_totem_owner"));
             Assert.Empty(StandIn.Errors);
         }
 
