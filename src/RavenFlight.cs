@@ -232,7 +232,7 @@ namespace RavenFlight
 
                 System.Reflection.ParameterInfo[] ps = _addPin.GetParameters();
                 object[] args = new object[ps.Length];
-                object[] known = { pos, (Minimap.PinType)3, label, false, false, 0L };
+                object[] known = { pos, Minimap.PinType.Icon3, label, false, false, 0L };
                 for (int i = 0; i < args.Length; i++)
                 {
                     if (i < known.Length &&
@@ -279,7 +279,7 @@ namespace RavenFlight
             List<ZDO> all = new List<ZDO>();
             int idx = 0;
             int guard = 0;
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("RF_Raven", all, ref idx))
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(RavenFlightPlugin.RavenPrefabName, all, ref idx))
             {
                 if (++guard > 100000)
                 {
@@ -344,8 +344,8 @@ namespace RavenFlight
             bool anyBusy = false;
             foreach (ZDO zdo in ravens)
             {
-                long pilot = zdo.GetLong("rf_pilot", 0L);
-                long pass = zdo.GetLong("rf_pass", 0L);
+                long pilot = zdo.GetLong(RavenMount.ZPilot, 0L);
+                long pass = zdo.GetLong(RavenMount.ZPassenger, 0L);
                 if ((pilot != 0L && pilot != playerId) || (pass != 0L && pass != playerId))
                 {
                     anyBusy = true;
@@ -402,7 +402,7 @@ namespace RavenFlight
                 ZRoutedRpc.instance.InvokeRoutedRPC(
                     owner,
                     zdo.m_uid,
-                    "RF_Summon",
+                    RavenMount.RpcSummon,
                     target,
                     playerId);
                 return;

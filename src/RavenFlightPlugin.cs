@@ -384,8 +384,8 @@ namespace RavenFlight
             Container bag = (overrideField != null ? bagChild : raven).AddComponent<Container>();
             bag.m_name = "$rf_bag";
             // 3 × 2 = 6 pack slots.
-            bag.m_width = 3;
-            bag.m_height = 2;
+            bag.m_width = RavenMount.BagBaseWidth;
+            bag.m_height = RavenMount.BagBaseHeight;
             if (overrideField != null)
             {
                 // The field type moved between game builds (ZNetView on older

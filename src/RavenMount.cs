@@ -28,11 +28,11 @@ namespace RavenFlight
         public const float WaterLevel = 30f;
 
         // Synced state
-        private const string ZPilot = "rf_pilot";
+        internal const string ZPilot = "rf_pilot";
         /// <summary>
         /// These keys are read by every client; renaming one stops reading values already written.
         /// </summary>
-        private const string ZPassenger = "rf_pass";
+        internal const string ZPassenger = "rf_pass";
         private const string ZLegacyUpgrades = "rf_up";
 
         public const string RpcSummon = "RF_Summon";
@@ -149,9 +149,9 @@ namespace RavenFlight
                 if (c is RavenEquip) _equip = (RavenEquip)c;
                 else if (_bag == null) _bag = c;
             }
-            _pilotSeat = FindDeep(transform, "RF_SeatPilot");
-            _passengerSeat = FindDeep(transform, "RF_SeatPassenger");
-            Transform lanternT = FindDeep(transform, "RF_Lantern");
+            _pilotSeat = FindDeep(transform, RavenFlightPlugin.SeatPilotName);
+            _passengerSeat = FindDeep(transform, RavenFlightPlugin.SeatPassengerName);
+            Transform lanternT = FindDeep(transform, RavenFlightPlugin.LanternName);
             if (lanternT != null) _lantern = lanternT.GetComponent<Light>();
 
             // Loop sounds are collected here; ReadState switches them with the seating.
@@ -186,7 +186,7 @@ namespace RavenFlight
             // seat's solo position.
             PlaceSeats(0f);
 
-            Transform bagBone = FindDeep(transform, "RF_Bag");
+            Transform bagBone = FindDeep(transform, RavenFlightPlugin.BagName);
             if (bagBone != null) bagBone.localPosition = _pilotSeat.localPosition;
 
             if (lanternT != null)
@@ -379,18 +379,18 @@ namespace RavenFlight
 
             // The totem records who fitted it
             ZDO zdo = _nview.GetZDO();
-            long marked = zdo.GetLong("rf_totem_owner", 0L);
+            long marked = zdo.GetLong(RavenNet.ZTotemOwner, 0L);
             bool wantsAnchor = _totem != null && _totem.Totem;
             // The owner's local player is recorded, and only while no mark exists. A missing local
             // player leaves it unmarked.
             if (wantsAnchor && marked == 0L)
             {
                 long id = LocalPlayerId();
-                if (id != 0L) zdo.Set("rf_totem_owner", id);
+                if (id != 0L) zdo.Set(RavenNet.ZTotemOwner, id);
             }
             else if (!wantsAnchor && marked != 0L)
             {
-                zdo.Set("rf_totem_owner", 0L);
+                zdo.Set(RavenNet.ZTotemOwner, 0L);
             }
         }
 
@@ -967,7 +967,7 @@ namespace RavenFlight
             ZDO zdo = _nview.GetZDO();
 
             // A piloted raven drops any pending summon; an idle one picks it up
-            if (piloting && zdo.GetLong("rf_sum", 0L) != 0L) EndSummon();
+            if (piloting && zdo.GetLong(RavenNet.ZSummonPlayer, 0L) != 0L) EndSummon();
             else if (!piloting) ReadSummon();
 
             long pilot = zdo.GetLong(ZPilot, 0L);
@@ -1151,10 +1151,10 @@ namespace RavenFlight
             }
 
             ZDO zdo = _nview.GetZDO();
-            zdo.Set("rf_sum", playerId);
+            zdo.Set(RavenNet.ZSummonPlayer, playerId);
             // Read by ReadSummon on whichever client owns the raven next, so the deadline holds
             // across an ownership change.
-            zdo.Set("rf_sum_t", System.DateTime.UtcNow.Ticks);
+            zdo.Set(RavenNet.ZSummonTime, System.DateTime.UtcNow.Ticks);
 
             _summonPlayer = playerId;
             // Same 180 s as the limit in ReadSummon.
@@ -1168,7 +1168,7 @@ namespace RavenFlight
         private void ReadSummon()
         {
             ZDO zdo = _nview.GetZDO();
-            long caller = zdo.GetLong("rf_sum", 0L);
+            long caller = zdo.GetLong(RavenNet.ZSummonPlayer, 0L);
             if (caller == 0)
             {
                 _summonPlayer = 0;
@@ -1179,7 +1179,7 @@ namespace RavenFlight
             // does not keep pushing it back.
             if (caller != _summonPlayer)
             {
-                long started = zdo.GetLong("rf_sum_t", 0L);
+                long started = zdo.GetLong(RavenNet.ZSummonTime, 0L);
                 // Ticks are 100 ns, so dividing by 1e7 gives seconds. Wall-clock ticks are used
                 // because Time.time differs on every client.
                 double age = (System.DateTime.UtcNow.Ticks - started) / 1e7;
@@ -1188,7 +1188,7 @@ namespace RavenFlight
                 // cleared.
                 if (started == 0 || age > 180.0 || age < -60.0)
                 {
-                    zdo.Set("rf_sum", 0L);
+                    zdo.Set(RavenNet.ZSummonPlayer, 0L);
                     _summonPlayer = 0;
                     return;
                 }
@@ -1204,7 +1204,7 @@ namespace RavenFlight
         {
             _summonPlayer = 0;
             if (_nview.IsValid() && _nview.IsOwner())
-                _nview.GetZDO().Set("rf_sum", 0L);
+                _nview.GetZDO().Set(RavenNet.ZSummonPlayer, 0L);
         }
 
         /// <summary>
@@ -1466,7 +1466,7 @@ namespace RavenFlight
             {
                 if (_equip != null) _equip.DropAll(dropAt);
                 // The totem mark goes with the upgrades.
-                _nview.GetZDO().Set("rf_totem_owner", 0L);
+                _nview.GetZDO().Set(RavenNet.ZTotemOwner, 0L);
             }
             catch (Exception e)
             {
