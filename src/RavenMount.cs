@@ -318,22 +318,22 @@ namespace RavenFlight
             float headRadius = 1.2f;
 
             // If the model's skinned meshes give sensible bounds near the seat, centre the upper sphere on them
-            bool worn = false;
-            Bounds gear = new Bounds(transform.position, Vector3.zero);
+            bool hasBounds = false;
+            Bounds bounds = new Bounds(transform.position, Vector3.zero);
             foreach (SkinnedMeshRenderer smr in GetComponentsInChildren<SkinnedMeshRenderer>())
             {
-                if (!worn) { gear = smr.bounds; worn = true; }
-                else gear.Encapsulate(smr.bounds);
+                if (!hasBounds) { bounds = smr.bounds; hasBounds = true; }
+                else bounds.Encapsulate(smr.bounds);
             }
             // Bounds are used only if their half height is 0.3–40 m and their centre is within 12
             // m of the seat. The radius is then held to 0.8–2 m.
-            if (worn && gear.extents.y > 0.3f && gear.extents.y < 40f)
+            if (hasBounds && bounds.extents.y > 0.3f && bounds.extents.y < 40f)
             {
-                Vector3 c = gear.center;
+                Vector3 c = bounds.center;
                 if ((c - seat).magnitude < 12f)
                 {
                     headWorld = c;
-                    headRadius = Mathf.Clamp(Mathf.Min(gear.extents.y, gear.extents.z) * 0.8f, 0.8f, 2f);
+                    headRadius = Mathf.Clamp(Mathf.Min(bounds.extents.y, bounds.extents.z) * 0.8f, 0.8f, 2f);
                 }
             }
 
@@ -380,15 +380,15 @@ namespace RavenFlight
             // The totem records who fitted it
             ZDO zdo = _nview.GetZDO();
             long marked = zdo.GetLong(RavenNet.ZTotemOwner, 0L);
-            bool wantsAnchor = _totem != null && _totem.Totem;
+            bool totemFitted = _totem != null && _totem.Totem;
             // The owner's local player is recorded, and only while no mark exists. A missing local
             // player leaves it unmarked.
-            if (wantsAnchor && marked == 0L)
+            if (totemFitted && marked == 0L)
             {
                 long id = LocalPlayerId();
                 if (id != 0L) zdo.Set(RavenNet.ZTotemOwner, id);
             }
-            else if (!wantsAnchor && marked != 0L)
+            else if (!totemFitted && marked != 0L)
             {
                 zdo.Set(RavenNet.ZTotemOwner, 0L);
             }
