@@ -72,13 +72,13 @@ namespace RavenFlight
         private const string RpcLocate = "RF_Locate";
         private const string RpcLocations = "RF_Locations";
 
-        private static readonly System.Reflection.MethodInfo GetServerPeerId =
+        private static readonly MethodInfo GetServerPeerId =
             AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID");
 
         private static readonly Dictionary<long, float> LastCallByPlayer = new Dictionary<long, float>();
         private static readonly List<Minimap.PinData> Pins = new List<Minimap.PinData>();
         private static ZRoutedRpc _registeredOn;
-        private static System.Reflection.MethodInfo _addPin;
+        private static MethodInfo _addPin;
 
         public static void Register()
         {
@@ -209,14 +209,14 @@ namespace RavenFlight
             {
                 if (_addPin == null)
                 {
-                    foreach (System.Reflection.MethodInfo m in typeof(Minimap).GetMethods(
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+                    foreach (MethodInfo m in typeof(Minimap).GetMethods(
+                        BindingFlags.Public | BindingFlags.Instance))
                     {
                         if (m.Name != "AddPin")
                         {
                             continue;
                         }
-                        System.Reflection.ParameterInfo[] pr = m.GetParameters();
+                        ParameterInfo[] pr = m.GetParameters();
                         if (pr.Length >= 3 && pr[0].ParameterType == typeof(Vector3))
                         {
                             _addPin = m;
@@ -230,7 +230,7 @@ namespace RavenFlight
                     return null;
                 }
 
-                System.Reflection.ParameterInfo[] ps = _addPin.GetParameters();
+                ParameterInfo[] ps = _addPin.GetParameters();
                 object[] args = new object[ps.Length];
                 object[] known = { pos, Minimap.PinType.Icon3, label, false, false, 0L };
                 for (int i = 0; i < args.Length; i++)

@@ -146,7 +146,7 @@ namespace RavenFlight
             {
                 if (c == null) continue;
                 // The first non-gear container found becomes the bag; later ones are ignored.
-                if (c is RavenEquip) _equip = (RavenEquip)c;
+                if (c is RavenEquip equip) _equip = equip;
                 else if (_bag == null) _bag = c;
             }
             _pilotSeat = FindDeep(transform, RavenFlightPlugin.SeatPilotName);
@@ -427,9 +427,9 @@ namespace RavenFlight
         // ---------------------------------------------------------------------
 
         // Inventory keeps its size in private fields; writing them resizes it in place.
-        private static readonly FieldInfo InvWidth = HarmonyLib.AccessTools.Field(typeof(Inventory), "m_width");
+        private static readonly FieldInfo InvWidth = AccessTools.Field(typeof(Inventory), "m_width");
 
-        private static readonly FieldInfo InvHeight = HarmonyLib.AccessTools.Field(typeof(Inventory), "m_height");
+        private static readonly FieldInfo InvHeight = AccessTools.Field(typeof(Inventory), "m_height");
 
         /// <summary>
         /// Size the pack to what the fitted bags allow. Items outside the new grid are moved
@@ -543,8 +543,8 @@ namespace RavenFlight
             if (player == null || player != Player.m_localPlayer) return false;
 
             // One press, one step
-            if (UnityEngine.Time.frameCount == _lastInteractFrame) return true;
-            _lastInteractFrame = UnityEngine.Time.frameCount;
+            if (Time.frameCount == _lastInteractFrame) return true;
+            _lastInteractFrame = Time.frameCount;
 
             if (alt)
             {
@@ -1027,7 +1027,6 @@ namespace RavenFlight
             float turn = RavenFlightPlugin.TurnRate.Value;
             float prevYaw = _yaw;
             float targetSide = 0f;
-            float yawDelta;
 
             if (RavenFlightPlugin.MouseSteering.Value)
             {
@@ -1049,7 +1048,7 @@ namespace RavenFlight
             }
 
             // Actual turn rate, used for the bank
-            yawDelta = Mathf.DeltaAngle(prevYaw, _yaw) / dt;
+            float yawDelta = Mathf.DeltaAngle(prevYaw, _yaw) / dt;
 
             float cruise = RavenFlightPlugin.CruiseSpeed.Value * speedFactor;
             float targetForward;
@@ -1154,7 +1153,7 @@ namespace RavenFlight
             zdo.Set(RavenNet.ZSummonPlayer, playerId);
             // Read by ReadSummon on whichever client owns the raven next, so the deadline holds
             // across an ownership change.
-            zdo.Set(RavenNet.ZSummonTime, System.DateTime.UtcNow.Ticks);
+            zdo.Set(RavenNet.ZSummonTime, DateTime.UtcNow.Ticks);
 
             _summonPlayer = playerId;
             // Same 180 s as the limit in ReadSummon.
@@ -1182,7 +1181,7 @@ namespace RavenFlight
                 long started = zdo.GetLong(RavenNet.ZSummonTime, 0L);
                 // Ticks are 100 ns, so dividing by 1e7 gives seconds. Wall-clock ticks are used
                 // because Time.time differs on every client.
-                double age = (System.DateTime.UtcNow.Ticks - started) / 1e7;
+                double age = (DateTime.UtcNow.Ticks - started) / 1e7;
                 // An age up to 60 s in the future is tolerated for clock differences between
                 // machines. Anything older than the 180 s deadline, or with no start time, is
                 // cleared.
